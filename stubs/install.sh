@@ -5,8 +5,7 @@ set -e
 here=$(dirname "$0")
 dir=${1:-app}
 mkdir -p "$dir/.venv/Scripts"
-cp "$here/../src/installer/bin/Debug/net48/Launcher.exe" "$dir/"
-cp "$here/server.py" "$dir/server.py"
+cp "$here/../src/installer/bin/Debug/net48/Launcher.exe" "$here/server.py" "$dir/"
 printf '#!/bin/sh\nexec python3 "$@"\n' > "$dir/.venv/Scripts/python.exe"
 chmod +x "$dir/.venv/Scripts/python.exe"
 echo /usr/bin > "$dir/ffmpeg-bin.txt"

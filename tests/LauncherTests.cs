@@ -21,8 +21,8 @@ public class LauncherTests
     const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
     static readonly string App = AppDomain.CurrentDomain.BaseDirectory + "/";
     static readonly string Log = App + "browser.log";
-    static readonly BlockingCollection<Action> Ui = new BlockingCollection<Action>();
-    static SynchronizationContext ui;
+    static readonly BlockingCollection<Action> OnUi = new BlockingCollection<Action>();
+    static SynchronizationContext uiContext;
     static ConcurrentQueue<string> boxes;
     static MethodInfo main;
 
@@ -31,10 +31,10 @@ public class LauncherTests
         Process.Start("sh", "\"" + App + "../../../../stubs/install.sh\" \"" + App + "\"").WaitForExit();
         Environment.SetEnvironmentVariable("BROWSER", "sh -c 'echo $0 >> " + Log + "' %s");
         main = Type.GetType("Launcher, Launcher").GetMethod("Main", Hidden);
-        Thread thread = new Thread(() => { foreach (Action run in Ui.GetConsumingEnumerable()) run(); }) { IsBackground = true };
+        Thread thread = new Thread(() => { foreach (Action run in OnUi.GetConsumingEnumerable()) run(); }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
-        Ui.Add(() => ui = new WindowsFormsSynchronizationContext());
+        OnUi.Add(() => uiContext = new WindowsFormsSynchronizationContext());
     }
 
     // Runs Launcher.Main while `steps` run beside it; returns the texts of the boxes it showed, answered in turn.
@@ -44,7 +44,7 @@ public class LauncherTests
         boxes = new ConcurrentQueue<string>();
         Queue<DialogResult> answer = new Queue<DialogResult>(answers);
         Task run = new Task(() => main.Invoke(null, null));
-        Ui.Add(run.RunSynchronously);
+        OnUi.Add(run.RunSynchronously);
         Task stepping = Task.Run(steps);
         for (int tries = 0; !run.Wait(50); tries++)
         {
@@ -87,7 +87,7 @@ public class LauncherTests
         Hashtable threads = (Hashtable)typeof(Application).GetNestedType("MWFThread", Hidden).GetField("threads", Hidden).GetValue(null);
         object launcher = threads.Values.Cast<object>().Select(t => t.GetType().GetField("context", Hidden).GetValue(t)).First(c => c != null);
         NotifyIcon tray = (NotifyIcon)launcher.GetType().GetField("tray", Hidden).GetValue(launcher);
-        ui.Post(state => tray.ContextMenuStrip.Items[item].PerformClick(), null);
+        uiContext.Post(state => tray.ContextMenuStrip.Items[item].PerformClick(), null);
     }
 
     [Fact]
