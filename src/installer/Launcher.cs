@@ -29,7 +29,7 @@ internal sealed class Launcher : ApplicationContext
         }
         if (!acquired)
         {
-            // البرنامج از قبل فعال است؛ ویرایشگر را دوباره در مرورگر باز می‌کند.
+            // برنامه از قبل فعال است؛ ویرایشگر را دوباره در مرورگر باز می‌کند.
             OpenEditor();
             return;
         }
