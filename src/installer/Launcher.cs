@@ -57,10 +57,10 @@ internal sealed class Launcher : ApplicationContext
         menu.Items.Add("باز کردن videtor", null, (sender, args) => OpenEditor());
         menu.Items.Add("خروج از videtor", null, (sender, args) =>
         {
-            DialogResult ok = MessageBox.Show(
+            DialogResult answer = MessageBox.Show(
                 "اگر رندر یا ویرایشی در حال انجام است، ابتدا صبر کنید تا تمام شود. برنامه بسته شود؟",
                 "videtor", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-            if (ok == DialogResult.Yes)
+            if (answer == DialogResult.Yes)
             {
                 ExitThread();
             }
